@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using TELBEVEX.SignFlow.BusinessLayer.Interface;
 //Module
 using SignFlow.BusinessLayer.Module;
 using Sys.BusinessLayer.Info;
