@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using Sys.BusinessLayer.Info;
 using TM.Controller;
@@ -41,6 +43,19 @@ namespace SignFlow.Tests
         protected static void SetRequest(string queryString)
         {
             CtrlPage.Request = new HttpRequest(CtrlPage.Current.Server.MapPath("~/UI.Purchase.Web/Apply/Default.aspx"), queryString);
+        }
+
+        /// <summary>
+        /// 查詢結果：欄位以空白、資料列以分號連接
+        /// </summary>
+        protected static string Query(string sql)
+        {
+            List<string> rows = new List<string>();
+            foreach (DataRow row in CtrlDB.ExecQuery(sql).Rows)
+            {
+                rows.Add(string.Join(" ", row.ItemArray));
+            }
+            return string.Join(";", rows);
         }
 
         public void Dispose()
