@@ -13,6 +13,7 @@ namespace SignFlow.Tests
         [Fact]
         public void StartApplyFlow_PutsTheFormAtItsFirstLevelWithANewCaseAndTheDepartmentManager()
         {
+            CtrlDB.ExecQuery("INSERT INTO sfwLevelPassUsersDync (FormID, LevelID, FormPK, UserID, DyncFlag) VALUES ('PROD001', 1, 'PR-2', 'M001', '1')");
             SysFunction.StartApplyFlow(SignFlowForm.PROD001, "PR-1", "N-1", "採購");
             SysFunction.StartApplyFlow(SignFlowForm.PROD001, "PR-2", "N-2", "採購");
 

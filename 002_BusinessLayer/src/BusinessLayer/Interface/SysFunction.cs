@@ -195,6 +195,14 @@ namespace SignFlow.BusinessLayer.Interface
             //----------------------------------------------------------------
             DataTable sfwLevelPassUsersDync_Existing = SysTable.sfwLevelPassUsersDync.GetDataTable(_FormID, _firstLevelID, FormPK, ref sqlTran);
 
+            foreach (DataRow dr in sfwLevelPassUsersDync_Existing.Rows)
+            {
+                DataRow sfwLevelPassUsersDync_Existing_dr = dr;
+
+                SysTable.sfwLevelPassUsersDync.Delete(ref sfwLevelPassUsersDync_Existing_dr, ref sqlTran);
+            }
+            sfwLevelPassUsersDync_Existing.Clear();
+
             foreach (DataRow dr in dt.Rows)
             {
                 DataRow sfwLevelPassUsersDync_Existing_dr = dr;
