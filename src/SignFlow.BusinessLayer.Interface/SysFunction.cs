@@ -27,7 +27,6 @@ namespace SignFlow.BusinessLayer.Interface
             {
                 DBConn.Open();
 
-                SqlConnection conn = DBConn;
                 SqlTransaction sqlTran = DBConn.BeginTransaction();
 
                 try
@@ -59,7 +58,7 @@ namespace SignFlow.BusinessLayer.Interface
             //----------------------------------------------------------------
             //取得第一關卡
             //----------------------------------------------------------------
-            if (!(FormID == SignFlowForm.CONFIRM))
+            if (FormID != SignFlowForm.CONFIRM)
             {
                 SQLScript.SQL = "SELECT TOP 1 LevelID";
                 SQLScript.SQL = "FROM sfwLevel";
@@ -110,7 +109,6 @@ namespace SignFlow.BusinessLayer.Interface
             }
             //----------------------------------------------------------------
             DateTime _NowDateTime = DateTime.Now;
-            DateTime _NowDate = DateTime.Today;
 
             //----------------------------------------------------------------
             //Insert [退文表] sfwRecMain
@@ -234,7 +232,6 @@ namespace SignFlow.BusinessLayer.Interface
             {
                 DBConn.Open();
 
-                SqlConnection conn = DBConn;
                 SqlTransaction sqlTran = DBConn.BeginTransaction();
 
                 try
@@ -307,7 +304,6 @@ namespace SignFlow.BusinessLayer.Interface
             }
             //----------------------------------------------------------------
             DateTime _NowDateTime = DateTime.Now;
-            DateTime _NowDate = DateTime.Today;
 
             //----------------------------------------------------------------
             //Insert [退文表] sfwRecMain
@@ -500,7 +496,6 @@ namespace SignFlow.BusinessLayer.Interface
             //----------------------------------------------------------------
             foreach (DataRow dr in dt_RecMain.Rows)
             {
-                DataRow _dr = dr;
                 WebParam WebParam = new WebParam();
                 WebParam.Add("FID", _FormID);
                 WebParam.Add("PK", FormPK);
@@ -548,7 +543,6 @@ namespace SignFlow.BusinessLayer.Interface
             {
                 DBConn.Open();
 
-                SqlConnection conn = DBConn;
                 SqlTransaction sqlTran = DBConn.BeginTransaction();
 
                 try
@@ -571,8 +565,6 @@ namespace SignFlow.BusinessLayer.Interface
             string _FormID = SignFlowForm.PAYMENT.ToString();
 
             int _CaseID = int.Parse(CtrlPage.Request["CID"]);
-            string _FormID_Expense = CtrlPage.Request["FID"];
-            string _FormPK_Expense = CtrlPage.Request["PK"];
 
             SQLScript SQLScript = new SQLScript();
             DBParam DBParam = new DBParam();
@@ -679,7 +671,6 @@ namespace SignFlow.BusinessLayer.Interface
             //----------------------------------------------------------------
             foreach (DataRow dr in dt_RecMain.Rows)
             {
-                DataRow _dr = dr;
                 WebParam WebParam = new WebParam();
                 WebParam.Add("FID", _FormID);
                 WebParam.Add("PK", FormPK);
@@ -716,7 +707,6 @@ namespace SignFlow.BusinessLayer.Interface
             {
                 DBConn.Open();
 
-                SqlConnection conn = DBConn;
                 SqlTransaction sqlTran = DBConn.BeginTransaction();
 
                 try
@@ -1004,7 +994,6 @@ namespace SignFlow.BusinessLayer.Interface
             //----------------------------------------------------------------
             foreach (DataRow dr in dt_RecMain.Rows)
             {
-                DataRow _dr = dr;
                 WebParam WebParam = new WebParam();
                 WebParam.Add("FID", _FormID);
                 WebParam.Add("PK", FormPK);
