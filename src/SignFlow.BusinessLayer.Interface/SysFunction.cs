@@ -138,8 +138,8 @@ namespace SignFlow.BusinessLayer.Interface
             //----------------------------------------------------------------
             //Insert [後端文] sfwRecTop
             //----------------------------------------------------------------
-            DataTable _RecBacktp_Existing = SysTable.sfwRecTop.EmptyTable;
-            DataRow dr_RecTop = _RecBacktp_Existing.NewRow();
+            DataTable _RecTop_Existing = SysTable.sfwRecTop.EmptyTable;
+            DataRow dr_RecTop = _RecTop_Existing.NewRow();
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.CaseID, _CaseID);
 
             SQLScript.Clear();
@@ -155,7 +155,7 @@ namespace SignFlow.BusinessLayer.Interface
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.SNo, _SNo);
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.FormID, _FormID);
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.FormPK, FormPK);
-            _RecBacktp_Existing.Rows.Add(dr_RecTop);
+            _RecTop_Existing.Rows.Add(dr_RecTop);
             //----------------------------------------------------------------
             //Update DB
             //----------------------------------------------------------------
@@ -331,8 +331,8 @@ namespace SignFlow.BusinessLayer.Interface
             //----------------------------------------------------------------
             //Insert [後端文] sfwRecTop
             //----------------------------------------------------------------
-            DataTable _RecBacktp_Existing = SysTable.sfwRecTop.EmptyTable;
-            DataRow dr_RecTop = _RecBacktp_Existing.NewRow();
+            DataTable _RecTop_Existing = SysTable.sfwRecTop.EmptyTable;
+            DataRow dr_RecTop = _RecTop_Existing.NewRow();
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.CaseID, _CaseID);
 
             SQLScript.Clear();
@@ -348,7 +348,7 @@ namespace SignFlow.BusinessLayer.Interface
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.SNo, _SNo);
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.FormID, _FormID);
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.FormPK, FormPK);
-            _RecBacktp_Existing.Rows.Add(dr_RecTop);
+            _RecTop_Existing.Rows.Add(dr_RecTop);
             //----------------------------------------------------------------
             //Update DB
             //----------------------------------------------------------------
@@ -613,8 +613,8 @@ namespace SignFlow.BusinessLayer.Interface
             //----------------------------------------------------------------
             //Insert [後端文] sfwRecTop
             //----------------------------------------------------------------
-            DataTable _RecBacktp_Existing = SysTable.sfwRecTop.EmptyTable;
-            DataRow dr_RecTop = _RecBacktp_Existing.NewRow();
+            DataTable _RecTop_Existing = SysTable.sfwRecTop.EmptyTable;
+            DataRow dr_RecTop = _RecTop_Existing.NewRow();
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.CaseID, _CaseID);
             SQLScript.Clear();
             DBParam.Clear();
@@ -629,7 +629,7 @@ namespace SignFlow.BusinessLayer.Interface
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.SNo, _SNo);
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.FormID, _FormID);
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.FormPK, FormPK);
-            _RecBacktp_Existing.Rows.Add(dr_RecTop);
+            _RecTop_Existing.Rows.Add(dr_RecTop);
 
             //----------------------------------------------------------------
             //Update DB
@@ -784,8 +784,8 @@ namespace SignFlow.BusinessLayer.Interface
             //----------------------------------------------------------------
             //Insert [後端文] sfwRecTop
             //----------------------------------------------------------------
-            DataTable _RecBacktp_Existing = SysTable.sfwRecTop.EmptyTable;
-            DataRow dr_RecTop = _RecBacktp_Existing.NewRow();
+            DataTable _RecTop_Existing = SysTable.sfwRecTop.EmptyTable;
+            DataRow dr_RecTop = _RecTop_Existing.NewRow();
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.CaseID, _CaseID);
             SQLScript.Clear();
             DBParam.Clear();
@@ -800,7 +800,7 @@ namespace SignFlow.BusinessLayer.Interface
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.SNo, _SNo);
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.FormID, _FormID);
             CtrlDataRow.SetVal(ref dr_RecTop, sfwRecTop.FormPK, FormPK);
-            _RecBacktp_Existing.Rows.Add(dr_RecTop);
+            _RecTop_Existing.Rows.Add(dr_RecTop);
 
             //----------------------------------------------------------------
             //Select [代辦文] sfwConfirmable                    
@@ -878,8 +878,8 @@ namespace SignFlow.BusinessLayer.Interface
                 _RecMain_Existing = SysTable.sfwRecMain.GetDataRow(_FormID_Expense, _FormPK_Expense, ref sqlTran);
                 DataRow recMain_dr = _RecMain_Existing.Rows[0];
 
-                _RecBacktp_Existing = SysTable.sfwRecTop.EmptyTable;
-                DataRow recTop_dr = _RecBacktp_Existing.NewRow();
+                _RecTop_Existing = SysTable.sfwRecTop.EmptyTable;
+                DataRow recTop_dr = _RecTop_Existing.NewRow();
 
                 CtrlDataRow.SetVal(ref recTop_dr, sfwRecTop.CaseID, _CaseID);
             
@@ -897,7 +897,7 @@ namespace SignFlow.BusinessLayer.Interface
                 CtrlDataRow.SetVal(ref recTop_dr, sfwRecTop.SNo, _SNo);
                 CtrlDataRow.SetVal(ref recTop_dr, sfwRecTop.FormID, _FormID);
                 CtrlDataRow.SetVal(ref recTop_dr, sfwRecTop.FormPK, _FormPK_Expense);
-                _RecBacktp_Existing.Rows.Add(recTop_dr);
+                _RecTop_Existing.Rows.Add(recTop_dr);
 
                 //----------------------------------------------------------------
                 //Insert [待付款檔] sfwPayable
@@ -942,7 +942,7 @@ namespace SignFlow.BusinessLayer.Interface
                     DataRow _dr_Payable = dt_Payable.Rows[0];
                     SysTable.sfwPayable.Insert(ref _dr_Payable, ref sqlTran);
 
-                    DataRow _recTop_dr = _RecBacktp_Existing.Rows[0];
+                    DataRow _recTop_dr = _RecTop_Existing.Rows[0];
                     SysTable.sfwRecTop.Insert(ref _recTop_dr, ref sqlTran);
 
                     DataRow _confirmableBak_Existing_dr = _confirmableBak_Existing.Rows[0];
