@@ -133,9 +133,9 @@ namespace SignFlow.BusinessLayer.Module
         /// <returns></returns>
         public static string GetRelativePath(string basePath, string targetPath)
         {
-            Uri bathUri = new Uri(basePath);
+            Uri baseUri = new Uri(basePath);
             Uri targetUri = new Uri(targetPath);
-            return bathUri.MakeRelativeUri(targetUri).ToString();
+            return baseUri.MakeRelativeUri(targetUri).ToString();
         }
 
 
@@ -357,11 +357,11 @@ namespace SignFlow.BusinessLayer.Module
             DBParam dbparam = new DBParam();
             dbparam.Add("@FormID", FormID);
 
-            DataTable FormName = CtrlDB.ExecQuery(SQL, dbparam);
+            DataTable dt = CtrlDB.ExecQuery(SQL, dbparam);
 
-            if (FormName.Rows.Count > 0)
+            if (dt.Rows.Count > 0)
             {
-                return FormName.Rows[0]["FormName"].ToString();
+                return dt.Rows[0]["FormName"].ToString();
             }
             return "未設定表單";
         }
